@@ -405,7 +405,7 @@ namespace OutlookAddIn2
             "    <strong>FIRMA DIGITALE GENERATA DA SIGN-AUTH NORBETRA.AL</strong><br>\r\n" +
             $"    Data generazione: {DateTime.Now:dd/MM/yyyy HH:mm:ss}<br>\r\n" +
             $"    Computer: {Environment.MachineName}<br>\r\n" +
-            $"    Utente: {Environment.UserDomainName}\\\\{Environment.UserName}<br>\r\n" +
+            $"    Utente: {Environment.UserDomainName}\\{Environment.UserName}<br>\r\n" +
             $"    Email: {encodedEmail}<br>\r\n" +
             "    <br>\r\n" +
             "    <strong>VERIFICA L'AUTENTICITÀ DI QUESTA FIRMA:</strong><br>\r\n" +

@@ -32,6 +32,7 @@ namespace Tests
             Assert.StartsWith("<p>Ciao</p>", mail.HTMLBody);
             Assert.Contains("<img src='data:image/png;base64,", mail.HTMLBody);
             Assert.Matches($"<a href='{ServerFixture.Url}\\?document=[0-9a-f-]{{36}}'>", mail.HTMLBody);
+            Assert.Contains($"Utente: {System.Environment.UserDomainName}\\{System.Environment.UserName}<br>", mail.HTMLBody);
             Assert.Contains($"Email: {ServerFixture.Email}", mail.HTMLBody);
         }
 

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace Tests
 {
     /// <summary>
-    /// Runs a job on a UI thread of its own, as Outlook's would. Every 50 ms it answers the open
+    /// Runs a job on the UI thread, as Outlook would. Every 50 ms it answers the open
     /// message boxes with the given answer, recording "caption: text", and otherwise offers the open
     /// dialogs to the next step, which gives its action once a dialog is ready for it; the action is
     /// posted, so that a dialog it opens does not block the timer. It returns when the job and the
@@ -23,11 +23,14 @@ namespace Tests
 
         // One UI thread for every job, as Outlook has: Mono's WinForms keeps state for the first one.
         private static readonly BlockingCollection<Action> Jobs = new BlockingCollection<Action>();
+        private static JobContext context;
 
         static Ui()
         {
             var thread = new Thread(() =>
             {
+                context = new JobContext();
+                SynchronizationContext.SetSynchronizationContext(context);
                 foreach (var work in Jobs.GetConsumingEnumerable())
                     work();
             });
@@ -46,8 +49,6 @@ namespace Tests
             {
                 try
                 {
-                    var context = new JobContext();
-                    SynchronizationContext.SetSynchronizationContext(context);
                     var end = DateTime.Now.AddSeconds(30);
                     var timer = new System.Windows.Forms.Timer { Interval = 50 };
                     timer.Tick += (s, e) =>
@@ -78,7 +79,7 @@ namespace Tests
                         Application.DoEvents();
                         Thread.Sleep(10);
                     }
-                    timer.Stop();
+                    timer.Dispose();
                 }
                 catch (Exception ex)
                 {
