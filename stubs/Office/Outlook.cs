@@ -6,9 +6,9 @@ using System.IO;
 
 namespace Microsoft.Office.Interop.Outlook
 {
-    public enum OlBodyFormat { olFormatUnspecified = 0, olFormatPlain = 1, olFormatHTML = 2, olFormatRichText = 3 }
+    public enum OlBodyFormat { olFormatPlain = 1, olFormatHTML = 2 }
 
-    public enum OlAttachmentType { olByValue = 1, olByReference = 4, olEmbeddeditem = 5, olOLE = 6 }
+    public enum OlAttachmentType { olByValue = 1 }
 
     public class Application
     {
@@ -41,7 +41,7 @@ namespace Microsoft.Office.Interop.Outlook
         public Attachment this[int index] { get { return items[index - 1]; } }
 
         // The file's bytes are kept, since the caller may delete the file right after.
-        public Attachment Add(object Source, object Type = null, object Position = null, object DisplayName = null)
+        public Attachment Add(object Source, object Type, object Position, object DisplayName)
         {
             var path = (string)Source;
             var attachment = new Attachment(Path.GetFileName(path), File.ReadAllBytes(path));
