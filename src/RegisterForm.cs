@@ -140,10 +140,10 @@ namespace OutlookAddIn2
                     string url = Properties.Settings.Default.ServerUrl + "?action=register";
                     var response = await client.PostAsync(url, content);
                     var responseContent = await response.Content.ReadAsStringAsync();
-                    var result = JsonSerializer.Deserialize<RegistrationResponse>(responseContent);
 
                     if (response.IsSuccessStatusCode)
                     {
+                        var result = JsonSerializer.Deserialize<RegistrationResponse>(responseContent);
                         if (result != null && result.success)
                         {
                             labelStatus.Text = "Registrazione completata!";

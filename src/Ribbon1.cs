@@ -283,8 +283,10 @@ namespace OutlookAddIn2
         {
             try
             {
-                var configForm = new ConfigForm();
-                configForm.ShowDialog();
+                using (var configForm = new ConfigForm())
+                {
+                    configForm.ShowDialog();
+                }
             }
             catch (System.Exception ex)
             {
