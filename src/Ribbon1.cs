@@ -92,10 +92,10 @@ namespace OutlookAddIn2
                         }
 
                         // Raccolta dati
-                        var deviceInfo = CollectDeviceInfoAsync();
+                        var deviceInfo = CollectDeviceInfo();
                         deviceInfo.Add("description", "Mail Outlook firmata con Testo");
 
-                        var attachments = HasAttachments(mail);
+                        var attachments = GetAttachmentList(mail);
                         deviceInfo.Add("attachments", attachments);
 
                         // Invia dati al server
@@ -198,10 +198,10 @@ namespace OutlookAddIn2
                         }
 
                         // Raccolta dati
-                        var deviceInfo = CollectDeviceInfoAsync();
+                        var deviceInfo = CollectDeviceInfo();
                         deviceInfo.Add("description", "Mail Outlook firmata con PDF");
 
-                        var attachments = HasAttachments(mail);
+                        var attachments = GetAttachmentList(mail);
                         deviceInfo.Add("attachments", attachments);
 
                         // Invia dati al server
@@ -348,7 +348,7 @@ namespace OutlookAddIn2
             }
         }
 
-        private string HasAttachments(MailItem mail)
+        private string GetAttachmentList(MailItem mail)
         {
             var list = new List<string>();
 
@@ -470,7 +470,7 @@ namespace OutlookAddIn2
             return null;
         }
 
-        private Dictionary<string, object> CollectDeviceInfoAsync()
+        private Dictionary<string, object> CollectDeviceInfo()
         {
             string version;
             if (System.Deployment.Application.ApplicationDeployment.IsNetworkDeployed)
