@@ -1,4 +1,3 @@
-using OutlookAddIn2;
 using OutlookAddIn2.Properties;
 
 namespace OutlookAddIn2

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Reflection;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using System.IO;
@@ -12,11 +10,8 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Core;
-using Microsoft.Win32;
-using OutlookAddIn2;
 using OutlookAddIn2.Properties;
 using QRCoder;
-using Tools = Microsoft.Office.Tools;
 
 namespace OutlookAddIn2
 {
@@ -25,7 +20,6 @@ namespace OutlookAddIn2
     {
         private IRibbonUI ribbon;
         private HttpClient httpClient;
-        private ConfigForm configForm;
         private string serverUrl = Settings.Default.ServerUrl;
 
         public Ribbon1()
